@@ -37,7 +37,7 @@ internal static class ClickThroughShadowExtensions
     /// 外侧还能继续交给 WM 处理 resize 的宽度（DIP）。默认 <see cref="DefaultResizeBand"/>。
     /// </param>
     public static void AttachClickThroughShadow(
-        this Avalonia.Controls.Window window,
+        this Window window,
         ISet<AvaloniaProperty> extraAffectsProperties,
         Func<Thickness> shadowThicknessGetter,
         double resizeBand = DefaultResizeBand)
@@ -49,8 +49,8 @@ internal static class ClickThroughShadowExtensions
         window.PropertyChanged += (_, e) =>
         {
             if (e.Property == Visual.BoundsProperty ||
-                e.Property == Avalonia.Controls.Window.WindowDecorationMarginProperty ||
-                e.Property == Avalonia.Controls.Window.WindowStateProperty ||
+                e.Property == Window.WindowDecorationMarginProperty ||
+                e.Property == Window.WindowStateProperty ||
                 e.Property == TopLevel.TransparencyLevelHintProperty ||
                 extraAffectsProperties.Contains(e.Property))
             {
@@ -64,7 +64,7 @@ internal static class ClickThroughShadowExtensions
     /// Thickness is in DIPs and is scaled to device pixels, e.g. a 24 DIP left shadow with a 10 DIP
     /// band at scaling 1.5 gives an inset of round(14 × 1.5) = 21 px.
     /// </summary>
-    private static void Apply(Avalonia.Controls.Window window, Thickness shadowThickness, double resizeBand)
+    private static void Apply(Window window, Thickness shadowThickness, double resizeBand)
     {
         // Input shapes only apply to X11 windows, so non-XID handles and a window with no handle
         // yet leave the input region untouched.

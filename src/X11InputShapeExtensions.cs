@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+
 namespace DalreLix.Native;
 
 using System;
@@ -21,7 +23,7 @@ internal static class X11InputShapeExtensions
     /// Only the rectangle (device pixels, relative to the window) takes clicks; the rest pass to
     /// the window below.
     /// </summary>
-    public static void SetWindowInputRectangle(this Avalonia.Controls.Window window, int x, int y, int width, int height)
+    public static void SetWindowInputRectangle(this Window window, int x, int y, int width, int height)
     {
         if (window.TryGetPlatformHandle() is not { HandleDescriptor: "XID" } handle || Display.Value == IntPtr.Zero)
         {
@@ -34,7 +36,7 @@ internal static class X11InputShapeExtensions
     }
 
     /// <summary>The whole client area takes clicks again.</summary>
-    public static void ResetWindowInputRegion(this Avalonia.Controls.Window window, int width, int height) =>
+    public static void ResetWindowInputRegion(this Window window, int width, int height) =>
         window.SetWindowInputRectangle(0, 0, width, height);
 
     [StructLayout(LayoutKind.Sequential)]
